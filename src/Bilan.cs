@@ -426,7 +426,7 @@ public static class Bilan
             {
                 try
                 {
-                    var r = ping.Send("1.1.1.1", 1500);
+                    var r = ping.Send(Environment.GetEnvironmentVariable("DIAGNOSTIC_FACILE_PING") ?? "1.1.1.1", 1500);
                     if (r.Status == IPStatus.Success) tempos.Add(r.RoundtripTime); else perdus++;
                 }
                 catch { perdus++; }
