@@ -46,6 +46,11 @@ public sealed class Capteurs : IDisposable
                 try { h.Update(); } catch { }
                 foreach (var s in h.Sensors)
                     m.Tous.Add((h.Name, Type(s.SensorType), s.Name, s.Value, s.Min, s.Max));
+                foreach (var s in h.Sensors.Where(s => s.SensorType == SensorType.Fan && s.Value != null))
+                    m.Ventilos.Add((s.Name, s.Value!.Value));
+                if (h.HardwareType == HardwareType.Storage
+                    && h.Sensors.FirstOrDefault(s => s.SensorType == SensorType.Temperature && s.Value != null) is { } t)
+                    m.Disques.Add((h.Name, t.Value!.Value));
             }
 
             // Processeur
@@ -84,15 +89,6 @@ public sealed class Capteurs : IDisposable
             {
                 m.RamCharge = Valeur(Capteur(ram, SensorType.Load), "Memory");
                 m.RamUtilisee = Valeur(Capteur(ram, SensorType.Data), "Memory Used");
-            }
-
-            foreach (var h in pc.Hardware.SelectMany(AvecSous))
-            {
-                foreach (var s in h.Sensors.Where(s => s.SensorType == SensorType.Fan && s.Value != null))
-                    m.Ventilos.Add((s.Name, s.Value!.Value));
-                if (h.HardwareType == HardwareType.Storage
-                    && h.Sensors.FirstOrDefault(s => s.SensorType == SensorType.Temperature && s.Value != null) is { } t)
-                    m.Disques.Add((h.Name, t.Value!.Value));
             }
         }
         return m;
