@@ -258,6 +258,7 @@ public static class Bilan
                 $"{diskErr} erreur(s) de lecture ou d'écriture sur un disque",
                 "Secteurs illisibles ou délais dépassés : " + Dates(ex5) + ".",
                 "Sauvegarder tes fichiers importants dès maintenant, puis vérifier le câble ou le disque."));
+        foreach (var e in ex.Concat(ex2).Concat(ex3).Concat(ex3b).Concat(ex6).Concat(ex4).Concat(ex5)) e.Dispose();
 
         // Système de fichiers abîmé (chkdsk)
         var ntfs = new Dictionary<string, (int n, DateTime? du, DateTime? au)>();

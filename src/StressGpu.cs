@@ -130,7 +130,9 @@ public sealed class StressGpu
                 tours = (int)Math.Clamp(tours * 45.0 / Math.Max(ms, 0.2), 16, 400_000);
             }
 
-            // Empreinte de référence = sortie après la calibration.
+            // Empreinte de référence = sortie d'un lot au nombre de tours retenu, que la
+            // calibration ait pu le changer après son dernier lot.
+            gpu.For(taille, new ShaderChauffe(tampon, resultat, tours));
             var sortie = new float[taille];
             resultat.CopyTo(sortie);
             ulong reference = Empreinte(sortie);
