@@ -45,9 +45,10 @@ public sealed class Capteurs : IDisposable
             {
                 try { h.Update(); } catch { }
                 foreach (var s in h.Sensors)
+                {
                     m.Tous.Add((h.Name, Type(s.SensorType), s.Name, s.Value, s.Min, s.Max));
-                foreach (var s in h.Sensors.Where(s => s.SensorType == SensorType.Fan && s.Value != null))
-                    m.Ventilos.Add((s.Name, s.Value!.Value));
+                    if (s.SensorType == SensorType.Fan && s.Value is { } rpm) m.Ventilos.Add((s.Name, rpm));
+                }
                 if (h.HardwareType == HardwareType.Storage
                     && h.Sensors.FirstOrDefault(s => s.SensorType == SensorType.Temperature && s.Value != null) is { } t)
                     m.Disques.Add((h.Name, t.Value!.Value));

@@ -91,7 +91,7 @@ public class ManagementObjectSearcher(string scope, string query) : IDisposable
         {
             // La clé arrive échappée pour WQL (\\ pour \, \" pour ") ; l'instance associée porte
             // la clé de l'autre dans son attribut « associe ».
-            string cle = Regex.Replace(m.Groups["cle"].Value, @"\\(.)", "$1");
+            string cle = SansEchappement(m.Groups["cle"].Value);
             var classe = Regex.Match(m.Groups["filtre"].Value, @"\bResultClass\s*=\s*(\w+)", Options);
             foreach (var e in instances.Where(e => (string?)e.Attribute("associe") == cle
                          && (!classe.Success || Egal(e.Name.LocalName, classe.Groups[1].Value))))
@@ -107,6 +107,9 @@ public class ManagementObjectSearcher(string scope, string query) : IDisposable
     static string Espace(string s) => Regex.Replace(s.Trim(), @"[\\/]+", @"\").Trim('\\').ToLowerInvariant();
 
     static bool Egal(string a, string b) => string.Equals(a, b, StringComparison.OrdinalIgnoreCase);
+
+    // Un littéral WQL échappe \ et " (ou ') par une barre oblique inverse.
+    static string SansEchappement(string s) => Regex.Replace(s, @"\\(.)", "$1");
 
     static List<Func<Dictionary<string, object?>, bool>> Conditions(string filtre)
     {
@@ -135,7 +138,7 @@ public class ManagementObjectSearcher(string scope, string query) : IDisposable
             if (!decimal.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out var d)) return false;
             ordre = d.CompareTo(decimal.Parse(nombre.Value, NumberStyles.Float, CultureInfo.InvariantCulture));
         }
-        else ordre = string.Compare(s, Regex.Replace(texte.Value, @"\\(.)", "$1"), StringComparison.OrdinalIgnoreCase);
+        else ordre = string.Compare(s, SansEchappement(texte.Value), StringComparison.OrdinalIgnoreCase);
         return op switch
         {
             "=" => ordre == 0, "<>" or "!=" => ordre != 0, "<" => ordre < 0,
