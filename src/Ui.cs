@@ -167,7 +167,7 @@ internal class Graphique : Control
 
         using var fTxt = Theme.Police(8f);
         using var fTitre = Theme.Police(9.5f, FontStyle.Bold);
-        int mx = Theme.Scale(44), my = Theme.Scale(14), mb = Theme.Scale(36), md = Theme.Scale(16);
+        int margeGauche = Theme.Scale(44), margeDroite = Theme.Scale(14), margeHaut = Theme.Scale(36), margeBas = Theme.Scale(16);
 
         TextRenderer.DrawText(g, Titre, fTitre, new Point(Theme.Scale(12), Theme.Scale(9)), Theme.Texte);
         // Légende à droite : nom et dernière valeur de chaque série, sinon on ne sait pas à quoi correspond une courbe.
@@ -188,7 +188,7 @@ internal class Graphique : Control
             lx -= Theme.Scale(10);
         }
 
-        var zone = new RectangleF(mx, mb, Width - mx - my, Height - mb - md);
+        var zone = new RectangleF(margeGauche, margeHaut, Width - margeGauche - margeDroite, Height - margeHaut - margeBas);
         // Below 10 pixels the plot area is too small to draw anything useful.
         if (zone.Width < 10 || zone.Height < 10) return;
         float top = MaxY;
@@ -211,7 +211,7 @@ internal class Graphique : Control
             float y = zone.Bottom - zone.Height * i / 4;
             g.DrawLine(grille, zone.Left, y, zone.Right, y);
             float v = bas + (top - bas) * i / 4;
-            TextRenderer.DrawText(g, $"{v:0}{Unite}", fTxt, new Rectangle(0, (int)y - Theme.Scale(8), mx - Theme.Scale(6), Theme.Scale(16)), Theme.TexteDoux, TextFormatFlags.Right);
+            TextRenderer.DrawText(g, $"{v:0}{Unite}", fTxt, new Rectangle(0, (int)y - Theme.Scale(8), margeGauche - Theme.Scale(6), Theme.Scale(16)), Theme.TexteDoux, TextFormatFlags.Right);
         }
         foreach (var seuil in Seuils)
         {
