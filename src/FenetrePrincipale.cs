@@ -43,7 +43,7 @@ public class FenetrePrincipale : Form
     private TableLayoutPanel tableInfos = null!;
 
     // --- Températures ---
-    private Tuile tTmpCpu = null!, tTmpGpu = null!, tTmpPc = null!, tTmpVentilo = null!;
+    private Tuile tTmpCpu = null!, tTmpGpu = null!, tTmpDisque = null!, tTmpVentilo = null!;
     private Graphique gTemp = null!;
     private DataGridView grilleCapteurs = null!;
     private Panel bandeauPilote = null!;
@@ -279,7 +279,7 @@ public class FenetrePrincipale : Form
         // When there are no disks, default is a zeroed struct, so every use of plusChaud below is
         // guarded by the same Count check.
         var plusChaud = m.Disques.Count > 0 ? m.Disques.MaxBy(d => d.Temp) : default;
-        tTmpPc.Maj(m.Disques.Count > 0 ? T(plusChaud.Temp) : "—",
+        tTmpDisque.Maj(m.Disques.Count > 0 ? T(plusChaud.Temp) : "—",
             Theme.CouleurTemp(m.Disques.Count > 0 ? plusChaud.Temp : null, 55f, 70f),
             m.Disques.Count > 0 ? plusChaud.Nom : "Disques");
         // FirstOrDefault returns a zeroed entry when no fan is spinning. That entry is only
@@ -353,7 +353,7 @@ public class FenetrePrincipale : Form
             ForeColor = Theme.TexteDoux, Dock = DockStyle.Bottom, Height = Theme.Scale(36),
             Padding = new Padding(Theme.Scale(20), 0, 0, 0)
         };
-        var nav_panel = new FlowLayoutPanel
+        var panneauNav = new FlowLayoutPanel
         {
             Dock = DockStyle.Fill, FlowDirection = FlowDirection.TopDown, WrapContents = false,
             Padding = new Padding(Theme.Scale(10), 0, Theme.Scale(10), 0)
@@ -378,11 +378,11 @@ public class FenetrePrincipale : Form
             // page is the foreach variable, so each lambda captures its own page name.
             b.Click += (_, _) => Afficher(page);
             nav.Add((b, page));
-            nav_panel.Controls.Add(b);
+            panneauNav.Controls.Add(b);
         }
         // Fill is added before the Bottom and Top labels so those dock first and the navigation
         // list takes the space between them.
-        barreGauche.Controls.Add(nav_panel);
+        barreGauche.Controls.Add(panneauNav);
         barreGauche.Controls.Add(version);
         barreGauche.Controls.Add(logo);
     }
@@ -436,10 +436,8 @@ public class FenetrePrincipale : Form
     // (Tag="texte") passent à la ligne à cette largeur.
     private static void Ajuster(FlowLayoutPanel p)
     {
-        // The 2 pixels of slack keep the children from touching the right edge. The scrollbar term
-        // adds nothing at present.
-        int w = p.ClientSize.Width - p.Padding.Horizontal
-                - (p.VerticalScroll.Visible ? 0 : 0) - 2;
+        // The 2 pixels of slack keep the children from touching the right edge.
+        int w = p.ClientSize.Width - p.Padding.Horizontal - 2;
         // Below 100 pixels the panel has not yet been given a real size, so the widths are left
         // alone.
         if (w < 100) return;
@@ -584,7 +582,7 @@ public class FenetrePrincipale : Form
         var rang = Rangee();
         rang.Controls.Add(tTmpCpu = new Tuile("Processeur"));
         rang.Controls.Add(tTmpGpu = new Tuile("Carte graphique"));
-        rang.Controls.Add(tTmpPc = new Tuile("Disque le plus chaud"));
+        rang.Controls.Add(tTmpDisque = new Tuile("Disque le plus chaud"));
         rang.Controls.Add(tTmpVentilo = new Tuile("Ventilateur le plus rapide"));
         p.Controls.Add(rang);
 
@@ -771,7 +769,7 @@ public class FenetrePrincipale : Form
 
     private void MajChauffe(Mesure m)
     {
-        bool en_cours = stressCpu.Actif || stressGpu.Actif;
+        bool enCours = stressCpu.Actif || stressGpu.Actif;
 
         // Les tuiles montrent la vie du PC, même en dehors du test.
         tChCpu.Maj(T(m.CpuTemp), Theme.CouleurTemp(m.CpuTemp, 85, ArretGpu),
@@ -785,7 +783,7 @@ public class FenetrePrincipale : Form
 
         // Outside a test the tiles still refresh, but no sample is recorded and no safety
         // threshold is checked.
-        if (!en_cours)
+        if (!enCours)
         {
             // La carte graphique s'est arrêtée seule sur une erreur : on rend le verdict.
             if (stressGpu.Erreur != null && chauffeGpu && echantillons.Count > 0 && raisonArret == null)
@@ -1196,11 +1194,10 @@ public class FenetrePrincipale : Form
             // temperatures and not temperatures under load.
             var repos = derniere;
             var progres = new Progress<string>(t => lblBilan.Text = t);
-            var inf = infos;
-            // Disk info is read again because health values may have changed since startup. inf
-            // points to the same object as infos, so the report sees the update too.
-            inf.Disques = await Task.Run(InfosSysteme.LireDisques);
-            constatsBilan = await Task.Run(() => Bilan.Lancer(inf, repos, t => ((IProgress<string>)progres).Report(t)));
+            // Disk info is read again because health values may have changed since startup; the
+            // report sees the update too.
+            infos.Disques = await Task.Run(InfosSysteme.LireDisques);
+            constatsBilan = await Task.Run(() => Bilan.Lancer(infos, repos, t => ((IProgress<string>)progres).Report(t)));
             MontrerConstats(resBilan, constatsBilan);
 
             // A stress test already running by hand is not restarted. Its earlier verdict from
