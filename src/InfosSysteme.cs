@@ -237,7 +237,7 @@ public class InfosSysteme
 
             // A missing HealthStatus reads as 0, so it shows as "Bonne".
             long sante = Nb(o, "HealthStatus");
-            string saute = sante switch { 0 => "Bonne", 1 => "Avertissement", 2 => "Mauvaise", _ => "Inconnue" };
+            string santeTexte = sante switch { 0 => "Bonne", 1 => "Avertissement", 2 => "Mauvaise", _ => "Inconnue" };
 
             string etat = "OK";
             // Several statuses can apply at once and are joined in their reported order. A missing
@@ -257,9 +257,9 @@ public class InfosSysteme
             {
                 // Backslashes and quotes are escaped so the ObjectId can sit inside a quoted WQL
                 // literal.
-                string idd = Txt(o, "ObjectId").Replace(@"\", @"\\").Replace("\"", "\\\"");
+                string idEchappe = Txt(o, "ObjectId").Replace(@"\", @"\\").Replace("\"", "\\\"");
                 foreach (ManagementObject c in Wmi(
-                    "ASSOCIATORS OF {MSFT_PhysicalDisk.ObjectId=\"" + idd + "\"} " +
+                    "ASSOCIATORS OF {MSFT_PhysicalDisk.ObjectId=\"" + idEchappe + "\"} " +
                     "WHERE ResultClass = MSFT_StorageReliabilityCounter",
                     @"root\Microsoft\Windows\Storage"))
                 {
@@ -287,7 +287,7 @@ public class InfosSysteme
             // bytes shows as 1000.
             disques.Add(new DisquePhysique(
                 Txt(o, "FriendlyName"), genre, liaison,
-                Nb(o, "Size") / 1e9, saute, etat,
+                Nb(o, "Size") / 1e9, santeTexte, etat,
                 temp, tempMax, usure, heures,
                 erreursLecture, erreursEcriture, Txt(o, "DeviceId")));
         }

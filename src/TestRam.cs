@@ -68,14 +68,14 @@ public static class TestRam
                     // block also differs.
                     ulong graine = (ulong)(p * 31 + motif + 1) * 0x9E3779B97F4A7C15UL;
                     // Écriture puis vérification, en parallèle, sur tous les cœurs
-                    var lo = new ParallelOptions { CancellationToken = arret, MaxDegreeOfParallelism = Environment.ProcessorCount };
+                    var options = new ParallelOptions { CancellationToken = arret, MaxDegreeOfParallelism = Environment.ProcessorCount };
                     try
                     {
                         // All blocks are written before verification starts, leaving time between
                         // a word's write and its read.
-                        System.Threading.Tasks.Parallel.For(0, morceaux.Count, lo, m =>
+                        System.Threading.Tasks.Parallel.For(0, morceaux.Count, options, m =>
                             Ecrire((ulong*)morceaux[m], Morceau / 8, motif, graine + (ulong)m));
-                        System.Threading.Tasks.Parallel.For(0, morceaux.Count, lo, m =>
+                        System.Threading.Tasks.Parallel.For(0, morceaux.Count, options, m =>
                         {
                             long ratees = Verifier((ulong*)morceaux[m], Morceau / 8, motif, graine + (ulong)m);
                             // Only non-zero counts touch the shared total, keeping contention low
