@@ -174,10 +174,7 @@ public sealed class StressGpu
         // float would be left out of the fingerprint.
         var mots = MemoryMarshal.Cast<float, ulong>(t);   // taille multiple de 8 octets
         for (int i = 0; i < mots.Length; i++)
-        {
-            ulong m = mots[i];
-            h = (h ^ m) * premFnv;
-        }
+            h = (h ^ mots[i]) * premFnv;
         return h;
     }
 }
