@@ -7,13 +7,13 @@ internal static class Essai
 {
     public static void Lancer(string fichier)
     {
-        var Texte = new StringBuilder();
+        var texte = new StringBuilder();
         void Ecrire(string s)
         {
             // The whole report is rewritten on every line, so the file stays up to date even if a
             // later step hangs or the process is killed.
-            Texte.AppendLine($"[{DateTime.Now:HH:mm:ss}] {s}");
-            File.WriteAllText(fichier, Texte.ToString());
+            texte.AppendLine($"[{DateTime.Now:HH:mm:ss}] {s}");
+            File.WriteAllText(fichier, texte.ToString());
         }
         void EcrireBilan(string s) => Ecrire("Bilan : " + s);
         try

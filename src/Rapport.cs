@@ -53,8 +53,8 @@ public static class Rapport
         sb.Append($"<h2>Résumé</h2><div class=\"r\"><b>{E(resume)}</b></div>");
         sb.Append("<h2>Le PC</h2><table>");
         // Trim removes the indentation Lignes puts on memory rows.
-        foreach (var (Nom, Valeur) in infos.Lignes())
-            sb.Append($"<tr><td>{E(Nom.Trim())}</td><td>{E(Valeur)}</td></tr>");
+        foreach (var (nom, valeur) in infos.Lignes())
+            sb.Append($"<tr><td>{E(nom.Trim())}</td><td>{E(valeur)}</td></tr>");
         sb.Append("</table>");
         sb.Append(Section("Bilan", bilan));
         sb.Append(Section("Test de chauffe", chauffe));
