@@ -39,7 +39,7 @@ public class FenetrePrincipale : Form
     private string pageActuelle = "";
 
     // --- Accueil ---
-    private Tuile tAccCpu = null!, tAccGpu = null!, tAccCharge = null!, tAccRam = null!;
+    private Tuile tAccCpu = null!, tAccGpu = null!, tAccFreq = null!, tAccRam = null!;
     private TableLayoutPanel tableInfos = null!;
 
     // --- Températures ---
@@ -268,7 +268,7 @@ public class FenetrePrincipale : Form
         // Accueil
         tAccCpu.Maj(T(m.CpuTemp), cCpu, m.CpuCharge is { } cc ? $"Charge {cc:0} %" : "Processeur");
         tAccGpu.Maj(T(m.GpuTemp), cGpu, m.GpuCharge is { } gc ? $"Charge {gc:0} %" : "Carte graphique");
-        tAccCharge.Maj(T(m.CpuFreq / 1000f, " GHz", "0.00"), Theme.Texte,
+        tAccFreq.Maj(T(m.CpuFreq / 1000f, " GHz", "0.00"), Theme.Texte,
             m.CpuPuissance is { } w ? $"{w:0} W" : "Vitesse moyenne des cœurs");
         tAccRam.Maj(T(m.RamCharge, " %"), Theme.CouleurTemp(m.RamCharge, 80f, 92f),
             m.RamUtilisee is { } ru ? $"{ru:0.0} Go utilisés" : "Mémoire utilisée");
@@ -512,7 +512,7 @@ public class FenetrePrincipale : Form
         var rangee = Rangee();
         rangee.Controls.Add(tAccCpu = new Tuile("Processeur"));
         rangee.Controls.Add(tAccGpu = new Tuile("Carte graphique"));
-        rangee.Controls.Add(tAccCharge = new Tuile("Vitesse du processeur"));
+        rangee.Controls.Add(tAccFreq = new Tuile("Vitesse du processeur"));
         rangee.Controls.Add(tAccRam = new Tuile("Mémoire vive"));
         p.Controls.Add(rangee);
 
